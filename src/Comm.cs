@@ -231,10 +231,10 @@ namespace Comm64 {
         }
 
         /// <summary>
-        /// Static, so it is shared by every Comm instance in the process. Comm_Monitor waits on it
-        /// until bytes are queued or the port closes.
+        /// One for each instance, so that another port's Reset cannot swallow this one's Set.
+        /// Comm_Monitor waits on it until bytes are queued or the port closes.
         /// </summary>
-        private static ManualResetEvent _threadSuspendEvent = new ManualResetEvent(false);
+        private ManualResetEvent _threadSuspendEvent = new ManualResetEvent(false);
         private static ManualResetEvent _threadSuspendReadEvent = new ManualResetEvent(false);
         protected virtual void PostFilterProperties(System.Collections.IDictionary properties)
  {
@@ -1301,7 +1301,7 @@ namespace Comm64 {
                     dataBits = 8;
                 }
                 byte stopBits;
-                var text2 = Mid(text, num + 5, 3);
+                var text2 = Mid(text, num + 5, 0).TrimEnd(',');
                 if (!(text2 == "1,5")) 
 {
                     if (text2 == "1") 

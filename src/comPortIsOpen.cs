@@ -1,0 +1,10 @@
+using System;
+
+namespace Comm64 {
+    public class comPortIsOpen:Exception 
+{
+        public comPortIsOpen(string message) : base(message) 
+{
+        }
+    }
+}

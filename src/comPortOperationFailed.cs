@@ -1,0 +1,10 @@
+using System;
+
+namespace Comm64 {
+    public class comPortOperationFailed:Exception 
+{
+        public comPortOperationFailed(string message) : base(message) 
+{
+        }
+    }
+}
