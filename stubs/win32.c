@@ -80,6 +80,13 @@ static int cts(Port *p)
     return peer->open && peer->rts;
 }
 
+/* DTR and RTS follow fDtrControl (bits 4-5) and fRtsControl (bits 12-13): on when non-zero. */
+static void drive_lines(Port *p)
+{
+    p->dtr = (p->dcb.fBitFields >> 4 & 3) != 0;
+    p->rts = (p->dcb.fBitFields >> 12 & 3) != 0;
+}
+
 /* The moment ms milliseconds from now, for pthread_cond_timedwait. */
 static struct timespec deadline(uint32_t ms)
 {
@@ -102,8 +109,7 @@ int CreateFile(const char *name, uint32_t access, int share, int security, int d
     if (i >= 0 && !ports[i].open) {
         Port *p = &ports[i];
         p->open = 1;
-        p->dtr = (p->dcb.fBitFields >> 4 & 3) != 0;
-        p->rts = (p->dcb.fBitFields >> 12 & 3) != 0;
+        drive_lines(p);
         p->brk = 0;
         p->errors = 0;
         p->head = p->count = 0;
@@ -149,8 +155,7 @@ int SetCommState(int handle, const DCB *dcb)
     Port *p = open_port(handle);
     if (p != NULL) {
         p->dcb = *dcb;
-        p->dtr = (dcb->fBitFields >> 4 & 3) != 0;
-        p->rts = (dcb->fBitFields >> 12 & 3) != 0;
+        drive_lines(p);
         pthread_cond_broadcast(&changed);
     }
     pthread_mutex_unlock(&lock);
