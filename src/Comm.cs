@@ -24,10 +24,10 @@ namespace Comm64 {
         /// Defaults used until Settings is assigned; Comm_SetSettings copies these into the DCB
         /// when the port opens.
         /// </summary>
-        private uint _baud = 9600;
-        private byte _parity = 110;
+        private uint _baud = 38400;
+        private byte _parity = 0;
         private byte _dataBits = 8;
-        private byte _stopBits = 1;
+        private byte _stopBits = 0;
         /// <summary>
         /// Win32 handle of the open port, or -1 when closed. Every path treats a value below 1 as
         /// "not open", and the worker threads exit once it drops below 1.
@@ -480,8 +480,8 @@ namespace Comm64 {
 
         /// <summary>
         /// Opens "COMn" for read and write (0xC0000000), with no sharing and OPEN_EXISTING. Returns
-        /// the handle, or -1 after any configuration step fails. A failing CreateFile throws
-        /// instead.
+        /// the handle, or closes it and returns -1 after any configuration step fails. A failing
+        /// CreateFile throws instead.
         /// </summary>
         private int Comm_Open(int nComPort) 
 {
@@ -536,6 +536,7 @@ namespace Comm64 {
                     }
                 }
             }
+            CloseHandle(result);
             return -1;
         }
 
@@ -1513,9 +1514,9 @@ namespace Comm64 {
         /// </summary>
         public string getPortName(int pNo) 
 {
-            var managementObjectSearcher = new ManagementObjectSearcher("Select * from Win32_SerialPort");
-            var managementObjectCollection = managementObjectSearcher.Get();
             var result = string.Empty;
+            using (var managementObjectSearcher = new ManagementObjectSearcher("Select * from Win32_SerialPort"))
+            using (var managementObjectCollection = managementObjectSearcher.Get())
             foreach (var managementObject in managementObjectCollection) 
 {
                 if (Convert.ToString(managementObject["Availability"]).ToUpper() != "3") 
@@ -1706,8 +1707,11 @@ namespace Comm64 {
 
         protected override void Dispose(bool disposing) 
         {
-            // Disposing does not close an open port; set PortOpen = false first to stop the worker
-            // threads and release the handle.
+            // An open port is closed, which stops the worker threads and releases the handle.
+            if (disposing) 
+            {
+                PortOpen = false;
+            }
             if (disposing && components != null) 
             {
                 components.Dispose();

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace System.Management {
-    public class ManagementObjectSearcher 
+    public class ManagementObjectSearcher:IDisposable 
 {
         private readonly string _query;
 
@@ -38,9 +38,13 @@ namespace System.Management {
             }
             return new ManagementObjectCollection(ports);
         }
+
+        public void Dispose() 
+{
+        }
     }
 
-    public class ManagementObjectCollection:IEnumerable<ManagementBaseObject> 
+    public class ManagementObjectCollection:IEnumerable<ManagementBaseObject>, IDisposable 
 {
         private readonly List<ManagementBaseObject> _objects;
 
@@ -52,6 +56,10 @@ namespace System.Management {
         public IEnumerator<ManagementBaseObject> GetEnumerator() => _objects.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public void Dispose() 
+{
+        }
     }
 
     public class ManagementBaseObject 

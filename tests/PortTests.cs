@@ -57,11 +57,20 @@ namespace Comm64.Tests {
             a.PortOpen = false;
             a.PortOpen = true;
             Assert.True(a.PortOpen);
+            a.Dispose();
+            b.Settings = "9600,n,5,2";
+            Assert.Throws<comPortOperationFailed>(() => b.PortOpen = true);
+            b.Settings = "9600,n,8,2";
+            b.PortOpen = true;
+            var c = new Comm { CommPort = 1 };
+            c.PortOpen = true;
+            c.PortOpen = false;
         }
 
         [Fact]
         public void TextSentAtOneEndIsReadAtTheOther() 
 {
+            b.Settings = a.Settings;
             Open();
             a.writeString("hello");
             Assert.True(WaitFor(() => bEvents.Contains(2) && aEvents.Contains(1)));
@@ -73,6 +82,7 @@ namespace Comm64.Tests {
             a.writeBytes(new byte[] { 1, 2, 3 });
             Assert.True(WaitFor(() => b.InBufferCount == 3));
             Assert.Equal(new byte[] { 1, 2, 3 }, b.readBytes(3));
+            Assert.DoesNotContain(1004, bEvents);
         }
 
         [Fact]
