@@ -151,12 +151,16 @@ int GetCommState(int handle, DCB *dcb)
 
 /* As on Windows: a parity code above 4 (space), 5 data bits with 2 stop bits, and 6 to 8 data
  * bits with 1.5 stop bits are refused. */
+static int dcb_usable(const DCB *dcb)
+{
+    return dcb->Parity <= 4 && !(dcb->ByteSize == 5 && dcb->StopBits == 2)
+        && !(dcb->ByteSize > 5 && dcb->StopBits == 1);
+}
+
 int SetCommState(int handle, const DCB *dcb)
 {
     pthread_mutex_lock(&lock);
-    Port *p = open_port(handle);
-    if (dcb->Parity > 4 || (dcb->ByteSize == 5 && dcb->StopBits == 2) || (dcb->ByteSize > 5 && dcb->StopBits == 1))
-        p = NULL;
+    Port *p = dcb_usable(dcb) ? open_port(handle) : NULL;
     if (p != NULL) {
         p->dcb = *dcb;
         drive_lines(p);
