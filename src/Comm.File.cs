@@ -12,11 +12,11 @@ namespace Comm64 {
             Monitor.Enter(_lockHandle);
             try 
 {
-                if (_commEvent > 0 && count > 0) 
+                if (_commHandle > 0 && count > 0) 
 {
                     fixed (byte* pBuffer = bBuffer) 
 {
-                        ReadFile(_commEvent, pBuffer, count, &num, 0);
+                        ReadFile(_commHandle, pBuffer, count, &num, 0);
                     }
                 }
             }
@@ -37,11 +37,11 @@ namespace Comm64 {
             Monitor.Enter(_lockHandle);
             try 
 {
-                if (_commEvent > 0 && count > 0) 
+                if (_commHandle > 0 && count > 0) 
 {
                     fixed (byte* pBuffer = bBuffer) 
 {
-                        WriteFile(_commEvent, pBuffer, count, &num, 0);
+                        WriteFile(_commHandle, pBuffer, count, &num, 0);
                     }
                 }
             }

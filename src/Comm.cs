@@ -32,7 +32,7 @@ namespace Comm64 {
         /// Win32 handle of the open port, or -1 when closed. Every path treats a value below 1 as
         /// "not open", and the worker threads exit once it drops below 1.
         /// </summary>
-        private int _commEvent = -1;
+        private int _commHandle = -1;
         private int _eventId;
         private int _port = 1;
         private bool _enableDTR = true;
@@ -277,7 +277,7 @@ namespace Comm64 {
             Monitor.Enter(_lockHandle);
             try 
 {
-                _commEvent = -1;
+                _commHandle = -1;
                 if (CloseHandle(nCID)) 
 {
                     result = true;
@@ -302,7 +302,7 @@ namespace Comm64 {
         private bool Comm_UseCDHolding() 
 {
             uint pModemStat = 0U;
-            GetCommModemStatus(_commEvent, ref pModemStat);
+            GetCommModemStatus(_commHandle, ref pModemStat);
             if ((pModemStat & 128U) == 128U) 
 {
                 return true;
@@ -316,7 +316,7 @@ namespace Comm64 {
         private bool Comm_UseCTSHolding() 
 {
             uint pModemStat = 0U;
-            GetCommModemStatus(_commEvent, ref pModemStat);
+            GetCommModemStatus(_commHandle, ref pModemStat);
             if ((pModemStat & 16U) == 16U) 
 {
                 return true;
@@ -330,7 +330,7 @@ namespace Comm64 {
         private bool Comm_UseDSRHolding() 
 {
             uint pModemStat = 0U;
-            GetCommModemStatus(_commEvent, ref pModemStat);
+            GetCommModemStatus(_commHandle, ref pModemStat);
             if ((pModemStat & 32U) == 32U) 
 {
                 return true;
@@ -365,14 +365,14 @@ namespace Comm64 {
 {
                     // The handle is re-checked inside the lock because PortOpen = false may close
                     // it between passes.
-                    if (_commEvent > 0)
-                        ClearCommError(_commEvent, out num, out _commStat);
+                    if (_commHandle > 0)
+                        ClearCommError(_commHandle, out num, out _commStat);
                 }
                 finally 
 {
                     Monitor.Exit(_lockHandle);
                 }
-                if (_commEvent < 1) {
+                if (_commHandle < 1) {
                     return;
                 }
                 _inBufferCount = (int)_commStat.cbInQue;
@@ -420,14 +420,14 @@ namespace Comm64 {
 {
                     // num is reused here; from this point on it holds the modem status word, not
                     // the error bits.
-                    if (_commEvent > 0)
-                        GetCommModemStatus(_commEvent, ref num);
+                    if (_commHandle > 0)
+                        GetCommModemStatus(_commHandle, ref num);
                 }
                 finally 
 {
                     Monitor.Exit(_lockHandle);
                 }
-                if (_commEvent < 1) {
+                if (_commHandle < 1) {
                     return;
                 }
                 // Each changed line raises its own event: CTS (16)→3, DCD/RLSD (128)→5, DSR
@@ -457,7 +457,7 @@ namespace Comm64 {
 {
                     Sleep(20);
                 }
-            } while (_commEvent > 0);
+            } while (_commHandle > 0);
         }
 
         /// <summary>
@@ -469,8 +469,8 @@ namespace Comm64 {
             uint lpErrors = 0U;
             Monitor.Enter(_lockHandle);
             try {
-                if (_commEvent > 0)
-                    ClearCommError(_commEvent, out lpErrors, out _commStat2);
+                if (_commHandle > 0)
+                    ClearCommError(_commHandle, out lpErrors, out _commStat2);
             } finally 
 {
                 Monitor.Exit(_lockHandle);
@@ -666,10 +666,10 @@ namespace Comm64 {
         private bool Comm_SetNullDiscard(bool flag) 
 {
             _clearReceiveBuffer = flag;
-            if (_commEvent < 1) {
+            if (_commHandle < 1) {
                 return true;
             }
-            if (GetCommState(_commEvent, ref myDCB)) 
+            if (GetCommState(_commHandle, ref myDCB)) 
 {
                 if (flag) 
 {
@@ -678,7 +678,7 @@ namespace Comm64 {
 {
                     myDCB.fBitFields &= 4294965247U;
                 }
-                return SetCommState(_commEvent, ref myDCB);
+                return SetCommState(_commHandle, ref myDCB);
             }
             return false;
         }
@@ -770,12 +770,12 @@ namespace Comm64 {
 {
                     Monitor.Exit(_lockBuffer);
                 }
-                if (_commEvent > 0) 
+                if (_commHandle > 0) 
 {
                     _threadSuspendEvent.WaitOne();
                 }
                 var test = false;
-                while (_outBufferCount > 0 && _commEvent > 0) 
+                while (_outBufferCount > 0 && _commHandle > 0) 
 {
                     int tCount;
                     Monitor.Enter(_lockBuffer);
@@ -809,7 +809,7 @@ namespace Comm64 {
                     Monitor.Enter(_lockHandle);
                     try 
 {
-                        if (_commEvent > 1) 
+                        if (_commHandle > 1) 
 {
                             // num is the count the port actually accepted. Only that many bytes
                             // are removed below; the rest are sent on the next loop.
@@ -869,14 +869,14 @@ namespace Comm64 {
                         Monitor.Exit(_lockBuffer);
                     }
                 }
-            } while (_commEvent > 0);
+            } while (_commHandle > 0);
         }
 
         [Category("Comm"), Browsable(false), Description("WriteOnly at Runtime - Sets a break condition")]
         public bool Break 
 {
             // 8 is SETBREAK and 9 is CLRBREAK.
-            set => EscapeCommFunction(_commEvent, value ? 8 : 9);
+            set => EscapeCommFunction(_commHandle, value ? 8 : 9);
         }
 
         [Category("Comm"), Description("ReadOnly - Returns the last event generated by the comm control"),
@@ -912,11 +912,11 @@ namespace Comm64 {
             set 
 {
                 _enableDTR = value;
-                if (_commEvent <= 0) 
+                if (_commHandle <= 0) 
 {
                     return;
                 }
-                 Comm_SetDTR(_commEvent, _enableDTR);
+                 Comm_SetDTR(_commHandle, _enableDTR);
             }
         }
 
@@ -942,9 +942,9 @@ namespace Comm64 {
             set 
 {
                 _handshaking = (int)value;
-                if (_commEvent > 0) 
+                if (_commHandle > 0) 
 {
-                    Comm_SetHandshakingCDRTSDSR(_commEvent, (int)value);
+                    Comm_SetHandshakingCDRTSDSR(_commHandle, (int)value);
                 }
             }
         }
@@ -977,7 +977,7 @@ namespace Comm64 {
             get => _inBufferSize;
             set 
 {
-                if (_commEvent > 0) 
+                if (_commHandle > 0) 
 {
                     throw new comPortIsOpen("InBufferSize cannot be changed when the port is open.");
                 }
@@ -999,7 +999,7 @@ namespace Comm64 {
 {
             get 
 {
-                if (_commEvent < 1) 
+                if (_commHandle < 1) 
 {
                     throw new comPortIsNotOpen("Comm port is not open.");
                 }
@@ -1042,7 +1042,7 @@ namespace Comm64 {
 {
             get 
 {
-                if (_commEvent < 1) 
+                if (_commHandle < 1) 
 {
                     return 0;
                 }
@@ -1050,7 +1050,7 @@ namespace Comm64 {
             }
             set 
 {
-                if (_commEvent < 1) 
+                if (_commHandle < 1) 
 {
                     throw new comPortIsNotOpen("Comm port is not open.");
                 }
@@ -1080,7 +1080,7 @@ namespace Comm64 {
             get => _outBufferSize;
             set 
 {
-                if (_commEvent > 0) 
+                if (_commHandle > 0) 
 {
                     throw new comPortIsOpen("OutBufferSize cannot be changed when the port is open.");
                 }
@@ -1101,7 +1101,7 @@ namespace Comm64 {
 {
             set 
 {
-                if (_commEvent < 0) 
+                if (_commHandle < 0) 
 {
                     throw new comPortIsNotOpen("Comm port is not open.");
                 }
@@ -1145,20 +1145,20 @@ namespace Comm64 {
                 }
                 if (value) 
 {
-                    if (_commEvent > 0) 
+                    if (_commHandle > 0) 
 {
                         throw new comPortIsOpen("Comm port is already open.");
                     }
                     int num = Comm_Open(_port);
                     if (num < 1) 
 {
-                        _commEvent = -1;
+                        _commHandle = -1;
                         _portOpen = false;
                         throw new comPortOperationFailed("Open comm port failed.");
                     }
                     // The handle is published before the threads start, because both loops exit as
-                    // soon as they see _commEvent below 1.
-                    _commEvent = num;
+                    // soon as they see _commHandle below 1.
+                    _commHandle = num;
                     _portOpen = true;
                     _threadEvent = new Thread(OnParityNothing) 
 {
@@ -1172,22 +1172,22 @@ namespace Comm64 {
                     _threadWrite.Start();
                     return;
                 }
-                if (_commEvent < 1) 
+                if (_commHandle < 1) 
 {
                     return;
                 }
                 _outBufferCount = 0;
                 _bufferTransmitReadIndex = 0;
                 _bufferTransmitWriteIndex = 0;
-                // The handle is copied because _commEvent is set to -1 first. That value stops
+                // The handle is copied because _commHandle is set to -1 first. That value stops
                 // both worker loops, and the Set wakes Comm_Monitor so it can see the value and
                 // exit.
-                var handle = _commEvent;
+                var handle = _commHandle;
                 Monitor.Enter(_lockHandle);
                 bool result;
                 try 
 {
-                    _commEvent = -1;
+                    _commHandle = -1;
                     _threadSuspendEvent.Set();
                     _eventId = 0;
                     _portOpen = false;
@@ -1231,9 +1231,9 @@ namespace Comm64 {
             set 
 {
                 _enableRTS = value;
-                if (_commEvent > 0) 
+                if (_commHandle > 0) 
 {
-                    Comm_SetRTS(_commEvent, _enableRTS);
+                    Comm_SetRTS(_commHandle, _enableRTS);
                 }
             }
         }
@@ -1326,9 +1326,9 @@ namespace Comm64 {
                 _parity = parity;
                 _dataBits = dataBits;
                 _stopBits = stopBits;
-                if (_commEvent > 0) 
+                if (_commHandle > 0) 
 {
-                    Comm_SetSettings(_commEvent);
+                    Comm_SetSettings(_commHandle);
                 }
             }
         }
@@ -1366,9 +1366,9 @@ namespace Comm64 {
 {
                     _txTimeout = 0;
                 }
-                if (_commEvent > 0) 
+                if (_commHandle > 0) 
 {
-                    Comm_SetTimeouts(_commEvent, _txTimeout);
+                    Comm_SetTimeouts(_commHandle, _txTimeout);
                 }
             }
         }
@@ -1381,7 +1381,7 @@ namespace Comm64 {
 
         public int writeString(string sString, int CodePage) 
 {
-            if (_commEvent < 1) 
+            if (_commHandle < 1) 
 {
                 throw new comPortIsNotOpen("Comm port is not open.");
             }
@@ -1391,7 +1391,7 @@ namespace Comm64 {
 
         public int writeString(string sString) 
 {
-            if (_commEvent < 1) 
+            if (_commHandle < 1) 
 {
                 throw new comPortIsNotOpen("Comm port is not open.");
             }
@@ -1401,7 +1401,7 @@ namespace Comm64 {
 
         public int writeBytes(byte[] bytes) 
 {
-            if (_commEvent < 1) 
+            if (_commHandle < 1) 
 {
                 throw new comPortIsNotOpen("Comm port is not open.");
             }
@@ -1415,7 +1415,7 @@ namespace Comm64 {
 
         public string readString(int strLength, int CodePage) 
 {
-            if (_commEvent < 1) 
+            if (_commHandle < 1) 
 {
                 throw new comPortIsNotOpen("Comm port is not open.");
             }
@@ -1439,7 +1439,7 @@ namespace Comm64 {
 
         public string readString(int strLength) 
 {
-            if (_commEvent < 1) 
+            if (_commHandle < 1) 
 {
                 throw new comPortIsNotOpen("Comm port is not open.");
             }
@@ -1453,7 +1453,7 @@ namespace Comm64 {
         /// </summary>
         public byte[] readBytes(int numBytes) 
 {
-            if (_commEvent < 1) 
+            if (_commHandle < 1) 
 {
                 throw new comPortIsNotOpen("Comm port is not open.");
             }
@@ -1660,7 +1660,7 @@ namespace Comm64 {
         /// </summary>
         private void Handler(object state) 
         {
-            if (_commEvent > 0)
+            if (_commHandle > 0)
                 _OnCommEvents();
         }
 
