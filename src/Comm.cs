@@ -64,7 +64,7 @@ namespace Comm64 {
         private bool _portOpen;
         private int _inBufferCount;
         private int _outBufferCount;
-        private bool _clearReceiveBuffer;
+        private bool _nullDiscard;
         private bool _eofEnable;
         private byte _eofChar = 0x1A;
         /// <summary>
@@ -74,10 +74,10 @@ namespace Comm64 {
         private bool _versionError;
         private int _handshaking;
         /// <summary>
-        /// Holds the last modem status word, so that OnParityNothing raises line-change events only
+        /// Holds the last modem status word, so that Comm_Poll raises line-change events only
         /// for bits that actually flipped.
         /// </summary>
-        private uint _commError;
+        private uint _modemStatus;
         /// <summary>
         /// _lockHandle serialises use of the port handle and its close; _lockBuffer guards the
         /// transmit ring and its counters; _lockEvent makes _eventId and the handler call one unit.
@@ -141,7 +141,7 @@ namespace Comm64 {
             private byte _wcProviderData;
 
         }
-        private _COMMCONFIG myHOLDCOMMCONFIG = new _COMMCONFIG();
+        private _COMMCONFIG myCOMMCONFIG = new _COMMCONFIG();
 
         [DllImport("kernel32.dll", EntryPoint="CreateFile")]
         private static extern int CreateFile(string lpFileName, uint dwDesiredAccess, int dwShareMode, int lpSecurityAttributes, int dwCreationDisposition, int dwFlagsAndAttributes, int hTemplateFile);
@@ -271,7 +271,7 @@ namespace Comm64 {
         /// Closes the handle under the handle lock and marks the component closed. Returns the
         /// CloseHandle result so that PortOpen can throw on failure.
         /// </summary>
-        private bool Comm_Init(int nCID) 
+        private bool Comm_Close(int nCID) 
 {
             bool result;
             Monitor.Enter(_lockHandle);
@@ -345,7 +345,7 @@ namespace Comm64 {
         private bool fullConfigOK(int nCom)
         {
             int size = Marshal.SizeOf(typeof(_COMMCONFIG));
-            return GetDefaultCommConfig(@"COM" + nCom, ref myHOLDCOMMCONFIG, ref size);
+            return GetDefaultCommConfig(@"COM" + nCom, ref myCOMMCONFIG, ref size);
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace Comm64 {
         /// events, then sleeps 20 ms only when nothing happened. The loop ends once the port is
         /// closed.
         /// </summary>
-        private void OnParityNothing() 
+        private void Comm_Poll() 
 {
             uint num = 0U;
             bool flag = false;
@@ -432,27 +432,27 @@ namespace Comm64 {
                 }
                 // Each changed line raises its own event: CTS (16)→3, DCD/RLSD (128)→5, DSR
                 // (32)→4, RING (64)→6.
-                if (_commError != num) 
+                if (_modemStatus != num) 
 {
                     flag = true;
-                    if ((_commError & 16U) != (num & 16U)) 
+                    if ((_modemStatus & 16U) != (num & 16U)) 
 {
                         On_Comm(3);
                     }
-                    if ((_commError & 128U) != (num & 128U)) 
+                    if ((_modemStatus & 128U) != (num & 128U)) 
 {
                         On_Comm(5);
                     }
-                    if ((_commError & 32U) != (num & 32U)) 
+                    if ((_modemStatus & 32U) != (num & 32U)) 
 {
                         On_Comm(4);
                     }
-                    if ((_commError & 64U) != (num & 64U)) 
+                    if ((_modemStatus & 64U) != (num & 64U)) 
 {
                         On_Comm(6);
                     }
                 }
-                _commError = num;
+                _modemStatus = num;
                 if (!flag) 
 {
                     Sleep(20);
@@ -528,7 +528,7 @@ namespace Comm64 {
                         if (
                             SetCommState(result, ref myDCB) && 
                             Comm_SetTimeouts(result, _txTimeout) &&
-                            GetCommModemStatus(result, ref _commError) && 
+                            GetCommModemStatus(result, ref _modemStatus) && 
                             SetCommMask(result, 0)) 
 {
                                 return result;
@@ -665,7 +665,7 @@ namespace Comm64 {
         /// </summary>
         private bool Comm_SetNullDiscard(bool flag) 
 {
-            _clearReceiveBuffer = flag;
+            _nullDiscard = flag;
             if (_commHandle < 1) {
                 return true;
             }
@@ -1033,7 +1033,7 @@ namespace Comm64 {
         [Description("Nulls will be ignored/discarded by the com port driver"), Category("Comm")]
         public bool NullDisgard 
 {
-            get => _clearReceiveBuffer;
+            get => _nullDiscard;
             set => Comm_SetNullDiscard(value);
         }
 
@@ -1160,7 +1160,7 @@ namespace Comm64 {
                     // soon as they see _commHandle below 1.
                     _commHandle = num;
                     _portOpen = true;
-                    _threadEvent = new Thread(OnParityNothing) 
+                    _threadEvent = new Thread(Comm_Poll) 
 {
                         IsBackground = true
                     };
@@ -1191,7 +1191,7 @@ namespace Comm64 {
                     _threadSuspendEvent.Set();
                     _eventId = 0;
                     _portOpen = false;
-                    result = Comm_Init(handle);
+                    result = Comm_Close(handle);
                 }
                 finally 
 {
