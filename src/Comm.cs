@@ -487,7 +487,7 @@ namespace Comm64 {
 {
             string lpDef = "COM" + nComPort;
             int result = -1;
-            result = CreateFile(lpDef, 3221225472U, 0, 0, 3, 0, 0);
+            result = CreateFile(lpDef, 0xC0000000U, 0, 0, 3, 0, 0);
             if (result == -1) 
 {
                 throw new comPortOperationFailed("Comm_Open:");
@@ -619,7 +619,7 @@ namespace Comm64 {
 {
                 return false;
             }
-            myDCB.fBitFields &= 4294967239U;
+            myDCB.fBitFields &= 0xFFFFFFC7U;
             if (flag) 
 {
                 myDCB.fBitFields |= 16U;
@@ -636,7 +636,7 @@ namespace Comm64 {
         private bool Comm_SetHandshakingCDRTSDSR(int nCid, int mode) 
 {
             GetCommState(nCid, ref myDCB);
-            myDCB.fBitFields &= 4294954227U;
+            myDCB.fBitFields &= 0xFFFFCCF3U;
             if (_enableRTS) 
 {
                 myDCB.fBitFields |= 4096U;
@@ -676,7 +676,7 @@ namespace Comm64 {
                     myDCB.fBitFields |= 2048U;
                 } else 
 {
-                    myDCB.fBitFields &= 4294965247U;
+                    myDCB.fBitFields &= 0xFFFFF7FFU;
                 }
                 return SetCommState(_commHandle, ref myDCB);
             }
@@ -692,7 +692,7 @@ namespace Comm64 {
             }
             if (flag) 
 {
-                // 3 is SETRTS and 4 is CLRRTS. 0xFFFFD0FB clears fOutxCtsFlow and fRtsControl;
+                // 3 is SETRTS and 4 is CLRRTS. 0xFFFFCFFB clears fOutxCtsFlow and fRtsControl;
                 // 4096 sets RTS_CONTROL_ENABLE.
                 EscapeCommFunction(nCid, 3);
             } else 
@@ -703,7 +703,7 @@ namespace Comm64 {
 {
                 return false;
             }
-            myDCB.fBitFields &= 4294955003U;
+            myDCB.fBitFields &= 0xFFFFCFFBU;
             if (flag) 
 {
                 myDCB.fBitFields |= 4096U;
