@@ -72,7 +72,7 @@ namespace Comm64 {
         /// </summary>
         private bool _eofReceived;
         private bool _versionError;
-        private int _handshaking;
+        private FLOWTYPES _handshaking;
         /// <summary>
         /// Holds the last modem status word, so that Comm_Poll raises line-change events only
         /// for bits that actually flipped.
@@ -492,10 +492,10 @@ namespace Comm64 {
 {
                 throw new comPortOperationFailed("Comm_Open:");
             }
-            // Switching to mode 3 and then to 0 before applying the chosen mode leaves every
-            // flow-control bit in a known state, whatever the driver held before.
-            Comm_SetHandshakingCDRTSDSR(result, 3);
-            Comm_SetHandshakingCDRTSDSR(result, 0);
+            // Switching to RtsCtsXonXoff and then to None before applying the chosen mode leaves
+            // every flow-control bit in a known state, whatever the driver held before.
+            Comm_SetHandshakingCDRTSDSR(result, FLOWTYPES.RtsCtsXonXoff);
+            Comm_SetHandshakingCDRTSDSR(result, FLOWTYPES.None);
             Comm_SetDTR(result, true);
             Comm_SetRTS(result, true);
             Comm_SetHandshakingCDRTSDSR(result, _handshaking);
@@ -629,11 +629,11 @@ namespace Comm64 {
 
         /// <summary>
         /// Rebuilds the flow-control bits: 0xFFFFCCF3 clears CTS/DSR output flow, XON/XOFF and RTS
-        /// control. Mode 1 adds XON/XOFF (768), mode 2 adds CTS flow with full RTS control bits
-        /// (12292), and mode 3 adds both. RTS is re-enabled first when RTSEnable is set, so mode 0
-        /// keeps the RTS line up.
+        /// control. XonXoff adds XON/XOFF (768), RtsCts adds CTS flow with full RTS control bits
+        /// (12292), and RtsCtsXonXoff adds both. RTS is re-enabled first when RTSEnable is set, so
+        /// None keeps the RTS line up.
         /// </summary>
-        private bool Comm_SetHandshakingCDRTSDSR(int nCid, int mode) 
+        private bool Comm_SetHandshakingCDRTSDSR(int nCid, FLOWTYPES mode) 
 {
             GetCommState(nCid, ref myDCB);
             myDCB.fBitFields &= 0xFFFFCCF3U;
@@ -643,17 +643,17 @@ namespace Comm64 {
             }
             switch (mode) 
 {
-                case 1:
+                case FLOWTYPES.XonXoff:
                     myDCB.fBitFields |= 768U;
                     break;
-                case 2:
+                case FLOWTYPES.RtsCts:
                     myDCB.fBitFields |= 12292U;
                     break;
-                case 3:
+                case FLOWTYPES.RtsCtsXonXoff:
                     myDCB.fBitFields |= 12292U;
                     myDCB.fBitFields |= 768U;
                     break;
-                case 0:
+                case FLOWTYPES.None:
                     break;
             }
             return SetCommState(nCid, ref myDCB);
@@ -685,8 +685,8 @@ namespace Comm64 {
 
         private bool Comm_SetRTS(int nCid, bool flag) 
 {
-            // While mode 2 flow control owns RTS, dropping RTS is refused and false is returned.
-            if ((!flag) && (_handshaking == 2)) 
+            // While RtsCts flow control owns RTS, dropping RTS is refused and false is returned.
+            if ((!flag) && (_handshaking == FLOWTYPES.RtsCts)) 
 {
                 return false;
             }
@@ -938,13 +938,13 @@ namespace Comm64 {
         [Category("Comm"), Description("Flow Control")]
         public FLOWTYPES Handshaking 
 {
-            get => (FLOWTYPES)_handshaking;
+            get => _handshaking;
             set 
 {
-                _handshaking = (int)value;
+                _handshaking = value;
                 if (_commHandle > 0) 
 {
-                    Comm_SetHandshakingCDRTSDSR(_commHandle, (int)value);
+                    Comm_SetHandshakingCDRTSDSR(_commHandle, value);
                 }
             }
         }

@@ -1,6 +1,6 @@
 namespace Comm64 {
     /// <summary>
-    /// Flow-control modes, by the numbers Comm_SetHandshakingCDRTSDSR handles.
+    /// Flow-control modes that Comm_SetHandshakingCDRTSDSR applies.
     /// </summary>
     public enum FLOWTYPES 
 {
