@@ -259,8 +259,7 @@ namespace Comm64 {
                     IDesignerHost host = (IDesignerHost)value.GetService(typeof(IDesignerHost));
                     if (host != null) 
 {
-                        var comp = host.RootComponent as Form;
-                        ParentForm = comp;
+                        ParentForm = host.RootComponent as Form;
                     }
                 }
             }
@@ -278,15 +277,7 @@ namespace Comm64 {
             try 
 {
                 _commHandle = -1;
-                if (CloseHandle(nCID)) 
-{
-                    result = true;
-                }
-                else 
-{
-                    result = false;
-
-                }
+                result = CloseHandle(nCID);
             }
             finally 
 {
@@ -345,7 +336,7 @@ namespace Comm64 {
         private bool fullConfigOK(int nCom)
         {
             int size = Marshal.SizeOf(typeof(_COMMCONFIG));
-            return GetDefaultCommConfig(@"COM" + nCom, ref myCOMMCONFIG, ref size);
+            return GetDefaultCommConfig("COM" + nCom, ref myCOMMCONFIG, ref size);
         }
 
         /// <summary>
@@ -486,8 +477,7 @@ namespace Comm64 {
         private int Comm_Open(int nComPort) 
 {
             string lpDef = "COM" + nComPort;
-            int result = -1;
-            result = CreateFile(lpDef, 0xC0000000U, 0, 0, 3, 0, 0);
+            int result = CreateFile(lpDef, 0xC0000000U, 0, 0, 3, 0, 0);
             if (result == -1) 
 {
                 throw new comPortOperationFailed("Comm_Open:");
@@ -566,7 +556,7 @@ namespace Comm64 {
                         _bufferTransmitWriteIndex = 0;
                     }
                 }
-                _outBufferCount = _outBufferCount + num3;
+                _outBufferCount += num3;
                 if (_outBufferCount != 0) 
 {
                     _threadSuspendEvent.Set();
@@ -1125,7 +1115,7 @@ namespace Comm64 {
             set 
 {
                 // Only 0–255 are accepted; other values leave the setting unchanged.
-                if (value > -1 && value < 255 + 1) 
+                if (value <= 255) 
 {
                     _parityReplace = (byte)value;
                 }
@@ -1265,7 +1255,7 @@ namespace Comm64 {
                 // later (7). A baud outside 0–9999999 falls back to 9600.
                 var text = (value + ",").ToLower();
                 var num = InStrFrom(text, ",");
-                var num2 = (int)Val(text);
+                var num2 = Val(text);
                 if (num2 < 0 || num2 > 9999999) 
 {
                     num2 = 9600;
@@ -1457,7 +1447,6 @@ namespace Comm64 {
 {
                 throw new comPortIsNotOpen("Comm port is not open.");
             }
-            var num = 0;
             var num2 = 32000;
             if (numBytes > 0 && numBytes < num2) 
 {
@@ -1465,7 +1454,7 @@ namespace Comm64 {
             }
             _inBufferCount = Comm_GetCommStatus();
 
-            var sw = new System.Diagnostics.Stopwatch();
+            var sw = new Stopwatch();
             sw.Start();
             while ((sw.ElapsedMilliseconds < _timeout) && (_inBufferCount < num2))
             {
@@ -1479,7 +1468,7 @@ namespace Comm64 {
                 num2 = _inBufferCount;
             }
             var array = new byte[num2];
-            num = Comm_Read(array, num2);
+            var num = Comm_Read(array, num2);
             _inBufferCount -= num;
             var array2 = new byte[num];
             // With EOFEnable, the byte-by-byte copy also flags EOFChar so that the poll thread can
@@ -1523,10 +1512,9 @@ namespace Comm64 {
                     continue;
                 result = Convert.ToString(managementObject["DeviceID"]);
                 var num = result.ToUpper().IndexOf("COM" + pNo);
-                if (num <= -1 || (int)Val(result.Substring(num + 3)) != pNo) 
+                if (num <= -1 || Val(result.Substring(num + 3)) != pNo) 
                     continue;
-                var result2 = result;
-                return result2;
+                return result;
             }
             return string.Empty;
         }
@@ -1590,9 +1578,7 @@ namespace Comm64 {
         /// </summary>
         private int InStrFrom(string text, string searchText) 
 {
-            var simpleText = text;
-            var num = simpleText.IndexOf(searchText);
-            return num + 1;
+            return text.IndexOf(searchText) + 1;
         }
 
         private void XComm_Paint(object sender, EventArgs e) 
@@ -1637,9 +1623,8 @@ namespace Comm64 {
         /// the whole handler. A handler that blocks on the UI thread stalls the polling and
         /// transmit loops.
         /// </summary>
-        private void On_Comm(int num) 
+        private void On_Comm(int eventNumber) 
 {
-            var eventNumber = num;
             if (_OnCommEvents != null) 
             {
                 Monitor.Enter(_lockEvent);
