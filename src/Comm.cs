@@ -537,17 +537,17 @@ namespace Comm64 {
         /// </summary>
         private int Comm_WriteFile(byte[] bBuffer) 
 {
-            int num3 = bBuffer.Length;
-            int num2;
+            int count = bBuffer.Length;
+            int free;
             Monitor.Enter(_lockBuffer);
             try 
 {
-                num2 = _outBufferSize - _outBufferCount;
-                if (num3 > num2) 
+                free = _outBufferSize - _outBufferCount;
+                if (count > free) 
 {
-                    num3 = num2;
+                    count = free;
                 }
-                for (var index = 0; index < num3; index++)
+                for (var index = 0; index < count; index++)
  {
                     _bufferSysTransmit[_bufferTransmitWriteIndex] = bBuffer[index];
                     _bufferTransmitWriteIndex++;
@@ -556,7 +556,7 @@ namespace Comm64 {
                         _bufferTransmitWriteIndex = 0;
                     }
                 }
-                _outBufferCount += num3;
+                _outBufferCount += count;
                 if (_outBufferCount != 0) 
 {
                     _threadSuspendEvent.Set();
@@ -566,7 +566,7 @@ namespace Comm64 {
 {
                 Monitor.Exit(_lockBuffer);
             }
-            return num3;
+            return count;
         }
 
         private int Comm_WriteFileTime(byte[] bBuffer) 
@@ -742,7 +742,7 @@ namespace Comm64 {
         /// </summary>
         private void Comm_Monitor() 
 {
-            var num = 0;
+            var written = 0;
             var buffer = new byte[64];
             do {
                 _clearTransmitBuffer = false;
@@ -764,7 +764,7 @@ namespace Comm64 {
 {
                     _threadSuspendEvent.WaitOne();
                 }
-                var test = false;
+                var sent = false;
                 while (_outBufferCount > 0 && _commHandle > 0) 
 {
                     int tCount;
@@ -801,9 +801,9 @@ namespace Comm64 {
 {
                         if (_commHandle > 1) 
 {
-                            // num is the count the port actually accepted. Only that many bytes
+                            // written is the count the port actually accepted. Only that many bytes
                             // are removed below; the rest are sent on the next loop.
-                            num = Comm_WriteFileTime(buffer, tCount);
+                            written = Comm_WriteFileTime(buffer, tCount);
                         }
                     }
                     finally 
@@ -816,11 +816,11 @@ namespace Comm64 {
                     Monitor.Enter(_lockBuffer);
                     try 
 {
-                        _outBufferCount -= num;
-                        _bufferTransmitReadIndex += num;
+                        _outBufferCount -= written;
+                        _bufferTransmitReadIndex += written;
                         if (_bufferTransmitReadIndex > _outBufferSize - 1) 
 {
-                            // Wraparound by subtraction, because num may carry the index past the
+                            // Wraps by subtraction, because written may carry the index past the
                             // end by up to 63 slots.
                             _bufferTransmitReadIndex -= _outBufferSize;
                         }
@@ -832,13 +832,13 @@ namespace Comm64 {
                     if (_clearTransmitBuffer) {
                         break;
                     }
-                    test = true;
+                    sent = true;
                 }
 
                 // Event 1 fires once after the ring drains, not per chunk, and never after a
                 // clear.
                 if (_sThreshold > 0 
-                    && test 
+                    && sent 
                     && !_clearTransmitBuffer
                 ) 
 {
@@ -1139,8 +1139,8 @@ namespace Comm64 {
 {
                         throw new comPortIsOpen("Comm port is already open.");
                     }
-                    int num = Comm_Open(_port);
-                    if (num < 1) 
+                    int opened = Comm_Open(_port);
+                    if (opened < 1) 
 {
                         _commHandle = -1;
                         _portOpen = false;
@@ -1148,7 +1148,7 @@ namespace Comm64 {
                     }
                     // The handle is published before the threads start, because both loops exit as
                     // soon as they see _commHandle below 1.
-                    _commHandle = num;
+                    _commHandle = opened;
                     _portOpen = true;
                     _threadEvent = new Thread(Comm_Poll) 
 {
@@ -1254,7 +1254,7 @@ namespace Comm64 {
                 // character after the first comma (e→2), and data bits is the digit two characters
                 // later (7). A baud outside 0–9999999 falls back to 9600.
                 var text = (value + ",").ToLower();
-                var num = InStrFrom(text, ",");
+                var comma = InStrFrom(text, ",");
                 var num2 = Val(text);
                 if (num2 < 0 || num2 > 9999999) 
 {
@@ -1263,7 +1263,7 @@ namespace Comm64 {
                 var baud = (uint)num2;
                 byte parity;
                 
-                switch (Mid(text, num + 1, 1))
+                switch (Mid(text, comma + 1, 1))
                 {
                     case "n":
                         parity = 0;
@@ -1286,19 +1286,19 @@ namespace Comm64 {
                 }
                 
                 // Data bits outside 5–8 fall back to 8.
-                var dataBits = (byte)Val(Mid(text, num + 3, 1));
+                var dataBits = (byte)Val(Mid(text, comma + 3, 1));
                 if (dataBits < 5 || dataBits > 8) 
 {
                     dataBits = 8;
                 }
                 byte stopBits;
-                var text2 = Mid(text, num + 5, 0).TrimEnd(',');
-                if (!(text2 == "1,5")) 
+                var stopText = Mid(text, comma + 5, 0).TrimEnd(',');
+                if (!(stopText == "1,5")) 
 {
-                    if (text2 == "1") 
+                    if (stopText == "1") 
 {
                         stopBits = 0;
-                    } else if (text2 == "2") 
+                    } else if (stopText == "2") 
 {
                         stopBits = 2;
                     } else 
