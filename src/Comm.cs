@@ -1293,7 +1293,7 @@ namespace Comm64 {
                 }
                 byte stopBits;
                 var stopText = Mid(text, comma + 5, 0).TrimEnd(',');
-                if (!(stopText == "1,5")) 
+                if (stopText != "1,5") 
 {
                     if (stopText == "1") 
 {
